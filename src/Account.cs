@@ -312,7 +312,14 @@ namespace Zenvetor
         //from the server saying there is no code, which is a real signal
         public static string MyPlayPlus(out bool reachable)
         {
-            reachable = false;
+            string source;
+            return MyPlayPlus(out reachable, out source);
+        }
+
+        //source is where that Plus came from (manual | lemon), as the reply's play object says
+        public static string MyPlayPlus(out bool reachable, out string source)
+        {
+            reachable = false; source = "";
             bool s; if (!Fresh(out s)) { reachable = s; return null; }
             try
             {
@@ -322,6 +329,7 @@ namespace Zenvetor
                 reachable = true;
                 Dictionary<string, object> d = Json.DeserializeObject(r.Body) as Dictionary<string, object>;
                 Dictionary<string, object> play = d != null && d.ContainsKey("play") ? d["play"] as Dictionary<string, object> : null;
+                if (play != null && play.ContainsKey("source") && play["source"] != null) source = Convert.ToString(play["source"]);
                 return play != null && play.ContainsKey("id") && play["id"] != null ? Convert.ToString(play["id"]) : null;
             }
             catch (Exception) { return null; }

@@ -6,41 +6,12 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace Zenvetor {
-    public static class License {
+    public static partial class License {
         public const string GumroadProductId = "YOUR_GUMROAD_PRODUCT_ID";
         const string VerifyUrl = "https://api.gumroad.com/v2/licenses/verify";
         public const int DeviceCap = 15;          // activations per license
-        public const int GraceDays = 14;          // offline days allowed since the last check
-        // ECDSA P-256 public key (blob) for offline keys
-        const string PublicKeyBlob = "RUNTMSAAAAAwLCd3BdOMrkIZkscLUUFPnC5V8pC2Yi53sjX5HBgHas6SYxt0Ju+OHNtsDyWUWl98lSHa/weSS3Au9aRoc4ZQ";
         // revoked offline-key serials
         static readonly string[] Blocklist = new string[0];
-        static License() {
-            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; } catch { } // Tls13 too
-        }
-
-        /// <summary>Startup enforcement. Clears the license (returns true = downgraded) if it doesn't verify, can't be confirmed within the grace window, or the clock was turned back before the last check.</summary>
-        public static bool Enforce(Settings s, out string reason) {
-            reason = "";
-            if (s.plusOff) { s.plan = "free"; return false; }
-            if (!s.IsPlus) { return false; }
-            DateTime idate = ParseDate(s.licenseChecked);
-            bool stalePast = idate != DateTime.MinValue && DateTime.UtcNow < idate.AddDays(-1); // last check is more than a day ahead of the clock
-            if (IsOfflineKey(s.licenseKey)) {
-                Revocation.Refresh(s, false); // honor the latest signed revocation list; tolerated offline
-                string off = CheckOffline(s.licenseKey, s);
-                if (off == "valid" && !stalePast) { s.licenseChecked = DateTime.UtcNow.ToString("o"); return false; }
-                s.plan = "free"; reason = stalePast ? "clock" : off; return true; // expired / blocked / tampered / bad clock
-            }
-            string email;
-            string v = VerifyGumroad(s.licenseKey, GumroadProductId, false, out email);
-            if (v == "valid" && !stalePast) { s.licenseChecked = DateTime.UtcNow.ToString("o"); return false; }
-            if (v == "invalid" || stalePast) { s.plan = "free"; reason = stalePast ? "clock" : "revoked"; return true; }
-            if (idate == DateTime.MinValue || (DateTime.UtcNow - idate).TotalDays > GraceDays) { s.plan = "free"; reason = "lapsed"; return true; }
-            return false; // inconclusive with valid grace => stay Plus
-        }
-
         // entering a key for activation: online verify (counts as a device) for Gumroad keys, or prove an offline key in place
         public static string Activate(string key, Settings s, out string email) {
             email = "";
@@ -50,15 +21,6 @@ namespace Zenvetor {
         public static string ActivateForProduct(string key, string productId, out string email) {
             return VerifyGumroad(key, productId, true, out email);
         }
-        /// <summary>Verify an ECDSA P-256 signature over a payload with the embedded public key.</summary>
-        public static bool VerifyOwnerSignature(byte[] payload, byte[] sig) {
-            try {
-                byte[] blob = Convert.FromBase64String(PublicKeyBlob);
-                using (CngKey pk = CngKey.Import(blob, CngKeyBlobFormat.EccPublicBlob))
-                using (ECDsaCng ec = new ECDsaCng(pk)) { return ec.VerifyData(payload, sig); }
-            } catch (Exception) { return false; }
-        }
-
         public static bool IsOfflineKey(string key) { return key != null && key.Trim().StartsWith("ZENVETOR1.", StringComparison.Ordinal); }
 
         /// <summary>online check through the Gumroad product passed in</summary>
@@ -133,11 +95,6 @@ namespace Zenvetor {
             } catch (Exception) { return false; }
         }
         public static DateTime ExpiryOf(string key) { string e, s; DateTime x; return Verify(key, out e, out s, out x) ? x : DateTime.MinValue; }
-        public static byte[] FromB64Url(string s) {
-            string b = s.Replace('-', '+').Replace('_', '/');
-            switch (b.Length % 4) { case 2: b += "=="; break; case 3: b += "="; break; }
-            return Convert.FromBase64String(b);
-        }
         static DateTime ParseDate(string iso) { DateTime d; return !string.IsNullOrEmpty(iso) && DateTime.TryParse(iso, null, System.Globalization.DateTimeStyles.RoundtripKind, out d) ? d.ToUniversalTime() : DateTime.MinValue; }
     }
 }

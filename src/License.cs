@@ -17,7 +17,7 @@ namespace Zenvetor
     /// Plus entitlement. An account key (AccountPrefix + token) is verified against the signed-in account, and a
     /// recent verification is cached per machine so that an offline launch keeps Plus for a short grace period.
     /// </summary>
-    public static class License
+    public static partial class License
     {
         // Days a recent verification still grants Plus while the verifier cannot be reached.
         public const int GraceDays = 14;

@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 namespace Zenvetor
 {
     //  Everything the app remembers, in one object.
-    public class Settings
+    public partial class Settings
     {
         public const double VideoClipSeconds = 5.0;
         /// <summary>

@@ -109,9 +109,15 @@ namespace Zenvetor
             };
         }
 
-        private async void OnLoaded(object sender, RoutedEventArgs e)
+        static System.Threading.Tasks.Task<CoreWebView2Environment> _env;
+
+        /// <summary>
+        /// The one WebView2 environment of the process, made on first use; the settings page and
+        /// the Sanctuary share it (and its user-data folder).
+        /// </summary>
+        public static System.Threading.Tasks.Task<CoreWebView2Environment> SharedEnvironment()
         {
-            try
+            if (_env == null)
             {
                 string userData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENVETOR", "WebView2");
                 // No background reports, no sync, no Shopping/Collections chrome.
@@ -125,7 +131,16 @@ namespace Zenvetor
                 envOptions.EnableTrackingPrevention = true;
                 envOptions.AllowSingleSignOnUsingOSPrimaryAccount = false;
                 envOptions.AreBrowserExtensionsEnabled = false;
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userData, envOptions);
+                _env = CoreWebView2Environment.CreateAsync(null, userData, envOptions);
+            }
+            return _env;
+        }
+
+        private async void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CoreWebView2Environment env = await SharedEnvironment();
                 await _web.EnsureCoreWebView2Async(env);
                 CoreWebView2 core = _web.CoreWebView2;
                 core.Settings.AreDefaultContextMenusEnabled = false;

@@ -18,7 +18,7 @@ using System.Web.Script.Serialization;
 // Presets move between machines with a plain copy: nothing is bound to one computer.
 namespace Zenvetor
 {
-    public static class Store
+    public static partial class Store
     {
         /// <summary>
         /// Used both as the serializer's MaxJsonLength and as TryParse's character limit, so text
@@ -532,6 +532,7 @@ namespace Zenvetor
             if (json.IndexOf("\"photoOpacity\"", StringComparison.Ordinal) < 0) s.photoOpacity = 55;
             // Both are reset together so a missing mode never keeps an old screen index.
             if (s.screenMode == null) { s.screenMode = "primary"; s.screenIndex = 0; }
+            MigrateWallpaper(s);
             // A file without healthcare acknowledgement is not a record of consent, and one naming
             // an earlier build is stale, whatever its healthAck says — the nudge comes back the
             // first time a session is about to run after the app has been upgraded.
