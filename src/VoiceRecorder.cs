@@ -74,6 +74,7 @@ namespace Zenvetor
         private AutoResetEvent _wakeup;
         private volatile bool _closing;
         private MemoryStream _pcm;
+        private int _next; // the buffer the device fills next: they are queued and come back in turn
 
         private byte[][] _bufs;
         private GCHandle[] _pins;
@@ -108,6 +109,7 @@ namespace Zenvetor
                 }
                 _closing = false;
                 _pcm = new MemoryStream();
+                _next = 0;
                 int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
                 _bufs = new byte[BufferCount][];
                 _pins = new GCHandle[BufferCount];
@@ -144,9 +146,9 @@ namespace Zenvetor
                 _closing = true;
                 int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
                 waveInReset(_dev); // hands every buffer back, marked done
+                for (int n = 0; n < BufferCount; n++) Collect((_next + n) % BufferCount);
                 for (int k = 0; k < BufferCount; k++)
                 {
-                    Collect(k);
                     waveInUnprepareHeader(_dev, _hdrs[k], whdrSz);
                     Marshal.FreeHGlobal(_hdrs[k]);
                     _hdrs[k] = IntPtr.Zero;
@@ -178,8 +180,11 @@ namespace Zenvetor
                 lock (_gate)
                 {
                     if (_closing || _dev == IntPtr.Zero) break;
-                    for (int k = 0; k < BufferCount; k++)
-                        if (Collect(k)) waveInAddBuffer(_dev, _hdrs[k], whdrSz);
+                    for (int n = 0; n < BufferCount && Collect(_next); n++)
+                    {
+                        waveInAddBuffer(_dev, _hdrs[_next], whdrSz);
+                        _next = (_next + 1) % BufferCount;
+                    }
                 }
             }
         }
