@@ -10,7 +10,7 @@ namespace Zenvetor
 {
     public static class Account
     {
-        public const string Url = "https://accounts.example";
+        public static readonly string Url = Environment.GetEnvironmentVariable("ZENVETOR_ACCOUNT_URL") ?? "https://accounts.example";
         public const string Key = "YOUR_PUBLISHABLE_KEY";
         public const string Platform = "windows";
         public const int GraceDays = 30;

@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 namespace Zenvetor {
     public static partial class License {
         public const string GumroadProductId = "YOUR_GUMROAD_PRODUCT_ID";
-        const string VerifyUrl = "https://api.gumroad.com/v2/licenses/verify";
+        static readonly string VerifyUrl = Environment.GetEnvironmentVariable("ZENVETOR_VERIFY_URL") ?? "https://api.gumroad.com/v2/licenses/verify";
         public const int DeviceCap = 15;          // activations per license
         // revoked offline-key serials
         static readonly string[] Blocklist = new string[0];

@@ -105,6 +105,7 @@ namespace Zenvetor
             Store.SaveRaw(Store.Serialize(_cfg)); // re-save so any new default fields exist on disk
 
             PackStore.Load();
+            Account.Load(); // the saved account session, before the first licence check
 
             _app = new System.Windows.Application();
             _app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
