@@ -1067,6 +1067,7 @@ namespace Zenvetor
             _sanctuaryHadSettings = _settingsWin != null && _settingsWin.IsVisible;
             if (_sanctuaryHadSettings) { try { _settingsWin.Hide(); } catch (Exception) { } }
 
+            OverlayWindow.InSanctuary = true;
             HoldOverlay();
             _sanctuary = new SanctuaryWindow(_cfg, _fontDir, SanctuaryBounds());
             _sanctuary.Closed += delegate { CloseSanctuary(); };
@@ -1079,6 +1080,7 @@ namespace Zenvetor
         {
             if (_sanctuary == null) return;
             _sanctuary = null;
+            OverlayWindow.InSanctuary = false;
             if (_sanctuaryHadSettings)
             {
                 _sanctuaryHadSettings = false;

@@ -273,7 +273,7 @@ namespace Zenvetor
             if (InitPacksProvider != null) obj["packs"] = InitPacksProvider();
             if (InitScreensProvider != null) obj["screenCount"] = InitScreensProvider();
             if (InitThumbsProvider != null) obj["thumbs"] = InitThumbsProvider();
-            obj["appVersion"] = "1.1.0";
+            obj["appVersion"] = Store.AppVersion;
             PostJson(_ser.Serialize(obj));
         }
         public void PostJson(string json)
