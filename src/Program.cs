@@ -106,6 +106,7 @@ namespace Zenvetor
 
             PackStore.Load();
             Account.Load(); // the saved account session, before the first licence check
+            Lang.Load(uiDir, _cfg.language); // the interface language; a change takes effect at the next start
 
             _app = new System.Windows.Application();
             _app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
@@ -123,7 +124,7 @@ namespace Zenvetor
             foreach (OverlayWindow o in _overlays) o.Restart();
 
             _settingsWin = new SettingsWindow(uiDir);
-            _settingsWin.InitSettingsProvider = delegate { return Store.Serialize(_cfg); };
+            _settingsWin.InitSettingsProvider = delegate { return Store.SerializeForUi(_cfg); };
             _settingsWin.StateReceived += OnState;
             _settingsWin.WallpaperRequested += delegate
             {
@@ -677,7 +678,7 @@ namespace Zenvetor
             ApplySound();
             ApplyVoice();
             var msg = new System.Collections.Generic.Dictionary<string, object>();
-            msg["type"] = "init"; msg["settings"] = Store.Serialize(_cfg);
+            msg["type"] = "init"; msg["settings"] = Store.SerializeForUi(_cfg);
             _settingsWin.PostMessageObj(msg);
         }
 
@@ -1000,7 +1001,7 @@ namespace Zenvetor
                         ApplyVoice();
 
                         var m = new System.Collections.Generic.Dictionary<string, object>();
-                        m["type"] = "init"; m["settings"] = Store.Serialize(_cfg);
+                        m["type"] = "init"; m["settings"] = Store.SerializeForUi(_cfg);
                         _settingsWin.PostMessageObj(m);
 
                         var n = new System.Collections.Generic.Dictionary<string, object>();
