@@ -12,34 +12,9 @@ namespace Zenvetor
     /// </summary>
     public class VoiceRecorder
     {
-        // ===== WinMM wave input P/Invoke =====
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private struct WAVEFORMATEX
-        {
-            public short wFormatTag;
-            public short nChannels;
-            public int nSamplesPerSec;
-            public int nAvgBytesPerSec;
-            public short nBlockAlign;
-            public short wBitsPerSample;
-            public short cbSize;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct WAVEHDR
-        {
-            public IntPtr lpData;
-            public int dwBufferLength;
-            public int dwBytesRecorded;
-            public IntPtr dwUser;
-            public int dwFlags;
-            public int dwLoops;
-            public IntPtr lpNext;
-            public IntPtr reserved;
-        }
-
+        // ===== WinMM wave input P/Invoke (the structs are VoicePlayer's) =====
         [DllImport("winmm.dll", EntryPoint = "waveInOpen")]
-        private static extern int waveInOpen(out IntPtr hWaveIn, IntPtr uDeviceID, ref WAVEFORMATEX lpFormat, IntPtr dwCallback, IntPtr dwInstance, int dwFlags);
+        private static extern int waveInOpen(out IntPtr hWaveIn, IntPtr uDeviceID, ref VoicePlayer.WAVEFORMATEX lpFormat, IntPtr dwCallback, IntPtr dwInstance, int dwFlags);
 
         [DllImport("winmm.dll", EntryPoint = "waveInPrepareHeader")]
         private static extern int waveInPrepareHeader(IntPtr h, IntPtr hdr, int size);
@@ -93,7 +68,7 @@ namespace Zenvetor
             lock (_gate)
             {
                 if (_dev != IntPtr.Zero) return true; // already recording
-                var fmt = new WAVEFORMATEX
+                var fmt = new VoicePlayer.WAVEFORMATEX
                 {
                     wFormatTag = 1, nChannels = 1, nSamplesPerSec = SampleRate,
                     wBitsPerSample = 16, nBlockAlign = 2, nAvgBytesPerSec = SampleRate * 2, cbSize = 0
@@ -110,7 +85,7 @@ namespace Zenvetor
                 _closing = false;
                 _pcm = new MemoryStream();
                 _next = 0;
-                int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
+                int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
                 _bufs = new byte[BufferCount][];
                 _pins = new GCHandle[BufferCount];
                 _hdrs = new IntPtr[BufferCount];
@@ -118,7 +93,7 @@ namespace Zenvetor
                 {
                     _bufs[k] = new byte[BufferFrames * 2];
                     _pins[k] = GCHandle.Alloc(_bufs[k], GCHandleType.Pinned);
-                    var hdr = new WAVEHDR { lpData = _pins[k].AddrOfPinnedObject(), dwBufferLength = BufferFrames * 2 };
+                    var hdr = new VoicePlayer.WAVEHDR { lpData = _pins[k].AddrOfPinnedObject(), dwBufferLength = BufferFrames * 2 };
                     _hdrs[k] = Marshal.AllocHGlobal(whdrSz);
                     Marshal.StructureToPtr(hdr, _hdrs[k], false);
                     waveInPrepareHeader(_dev, _hdrs[k], whdrSz);
@@ -144,7 +119,7 @@ namespace Zenvetor
             {
                 if (_dev == IntPtr.Zero) return false;
                 _closing = true;
-                int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
+                int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
                 waveInReset(_dev); // hands every buffer back, marked done
                 for (int n = 0; n < BufferCount; n++) Collect((_next + n) % BufferCount);
                 for (int k = 0; k < BufferCount; k++)
@@ -173,7 +148,7 @@ namespace Zenvetor
 
         private void FeedLoop()
         {
-            int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
+            int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
             while (!_closing)
             {
                 _wakeup.WaitOne(200);
@@ -192,7 +167,7 @@ namespace Zenvetor
         /// <summary>Keeps a finished buffer's samples and clears its done flag.</summary>
         private bool Collect(int k)
         {
-            var hdr = (WAVEHDR)Marshal.PtrToStructure(_hdrs[k], typeof(WAVEHDR));
+            var hdr = (VoicePlayer.WAVEHDR)Marshal.PtrToStructure(_hdrs[k], typeof(VoicePlayer.WAVEHDR));
             if ((hdr.dwFlags & WHDR_DONE) == 0) return false;
             _pcm.Write(_bufs[k], 0, Math.Min(hdr.dwBytesRecorded, _bufs[k].Length));
             hdr.dwFlags &= ~WHDR_DONE;

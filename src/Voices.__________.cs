@@ -13,7 +13,7 @@ namespace Zenvetor
     {
         // ===== WinMM波形出力P/Invoke =====
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private struct WAVEFORMATEX
+        internal struct WAVEFORMATEX
         {
             public short wFormatTag;
             public short nChannels;
@@ -25,7 +25,7 @@ namespace Zenvetor
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct WAVEHDR
+        internal struct WAVEHDR
         {
             public IntPtr lpData;
             public int dwBufferLength;
