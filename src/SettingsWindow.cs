@@ -150,6 +150,10 @@ namespace Zenvetor
                 core.Settings.IsPasswordAutosaveEnabled = false;
                 core.SetVirtualHostNameToFolderMapping("zenvetor.invalid", _uiDir, CoreWebView2HostResourceAccessKind.Allow);
                 core.WebMessageReceived += OnWebMessage;
+                // The translation script, as the Sanctuary gets it, runs as the page's document is created.
+                string translationScript = Lang.PageScript(_uiDir);
+                if (translationScript != null)
+                    await core.AddScriptToExecuteOnDocumentCreatedAsync(translationScript);
                 _web.Source = new Uri("https://zenvetor.invalid/settings.html");
             }
             catch (Exception ex)
