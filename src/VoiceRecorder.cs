@@ -47,7 +47,6 @@ namespace Zenvetor
         private readonly object _gate = new object();
         private Thread _feeder;
         private AutoResetEvent _wakeup;
-        private volatile bool _closing;
         private MemoryStream _pcm;
         private int _next; // the buffer the device fills next: they are queued and come back in turn
 
@@ -82,7 +81,6 @@ namespace Zenvetor
                     err = "No microphone could be opened. Check that one is connected and that apps may use it.";
                     return false;
                 }
-                _closing = false;
                 _pcm = new MemoryStream();
                 _next = 0;
                 int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
@@ -118,7 +116,6 @@ namespace Zenvetor
             lock (_gate)
             {
                 if (_dev == IntPtr.Zero) return false;
-                _closing = true;
                 int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
                 waveInReset(_dev); // hands every buffer back, marked done
                 for (int n = 0; n < BufferCount; n++) Collect((_next + n) % BufferCount);
@@ -149,12 +146,13 @@ namespace Zenvetor
         private void FeedLoop()
         {
             int whdrSz = Marshal.SizeOf(typeof(VoicePlayer.WAVEHDR));
-            while (!_closing)
+            // Stop closes the device and then waits for this thread, so a closed device ends it.
+            while (true)
             {
                 _wakeup.WaitOne(200);
                 lock (_gate)
                 {
-                    if (_closing || _dev == IntPtr.Zero) break;
+                    if (_dev == IntPtr.Zero) break;
                     for (int n = 0; n < BufferCount && Collect(_next); n++)
                     {
                         waveInAddBuffer(_dev, _hdrs[_next], whdrSz);
