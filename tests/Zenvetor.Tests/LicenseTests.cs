@@ -16,9 +16,9 @@ namespace Zenvetor.Tests
     {
         const string AccountKey = License.AccountPrefix + "tok-123";
 
-        static Settings PlusWith(string key) { return new Settings { plan = "plus", licenseKey = key }; }
+        internal static Settings PlusWith(string key) { return new Settings { plan = "plus", licenseKey = key }; }
 
-        static string Enforce(Settings s)
+        internal static string Enforce(Settings s)
         {
             string reason;
             bool downgraded = License.Enforce(s, out reason);
@@ -155,10 +155,7 @@ namespace Zenvetor.Tests
         public string Enforce(string key)
         {
             Account.Load();
-            var s = new Settings { plan = "plus", licenseKey = key };
-            string reason;
-            bool downgraded = License.Enforce(s, out reason);
-            return downgraded + " " + s.plan + " " + reason;
+            return LicenseTests.Enforce(LicenseTests.PlusWith(key));
         }
 
         public string Activate(string key)
