@@ -65,6 +65,9 @@ namespace Zenvetor
         }
 
         static string _pendingPack;
+        // A start-up downgrade found before the page was ready; posted once it is.
+        static System.Collections.Generic.Dictionary<string, object> _pendingDowngrade;
+        static bool _pageReady;
 
         [STAThread]
         public static void Main()
@@ -190,6 +193,8 @@ namespace Zenvetor
             _settingsWin.RecheckLicenseRequested += delegate { RunLicenseCheck(true); };
             _settingsWin.UiReady += delegate
             {
+                _pageReady = true;
+                if (_pendingDowngrade != null) { _settingsWin.PostMessageObj(_pendingDowngrade); _pendingDowngrade = null; }
                 if (_pendingPack == null) return;
                 string p = _pendingPack;
                 _pendingPack = null;
@@ -225,10 +230,11 @@ namespace Zenvetor
         {
             Settings incoming = Store.Parse(json);
             // These fields belong to the app, not the settings window, and the window
-            // never sends them. Keep what we have so an edit can't undo a Plus unlock.
+            // never sends them. Keep what we have so an edit can't undo a Plus or pack unlock.
             if (_cfg != null)
             {
                 incoming.plan = _cfg.plan;
+                incoming.addons = _cfg.addons;
                 incoming.licenseKey = _cfg.licenseKey;
                 incoming.licenseEmail = _cfg.licenseEmail;
                 incoming.licenseChecked = _cfg.licenseChecked;
@@ -808,8 +814,8 @@ namespace Zenvetor
         {
             System.Threading.Tasks.Task.Run(delegate
             {
-                string status, email = "";
-                try { status = License.Activate(key, _cfg, out email); }
+                string status, email = "", source = "";
+                try { status = License.Activate(key, out email, out source); }
                 catch (Exception ex) { Log(ex.ToString()); status = "offline"; }
 
                 // Not Plus - but it may be a pack's own key.
@@ -870,6 +876,7 @@ namespace Zenvetor
                         _cfg.licenseKey = key.Trim();
                         _cfg.licenseEmail = email;
                         _cfg.licenseChecked = stamp;
+                        _cfg.plusSource = source;
                         Store.SaveRaw(Store.Serialize(_cfg));
                         OverlaysApply(true);
                         ConfigureWallRotation();
@@ -1006,7 +1013,7 @@ namespace Zenvetor
 
                         var n = new System.Collections.Generic.Dictionary<string, object>();
                         n["type"] = "downgraded"; n["reason"] = reason;
-                        _settingsWin.PostMessageObj(n);
+                        if (_pageReady) _settingsWin.PostMessageObj(n); else _pendingDowngrade = n;
                         _settingsWin.ShowAndFocus();
                     }
                     else if (userRequested)

@@ -12,7 +12,7 @@ namespace Zenvetor {
 /// serial on this list stops unlocking. If the list can't be fetched, the last good answer
 /// stays in force.
 public static class Revocation {
-    static readonly string ListUrl = Environment.GetEnvironmentVariable("ZENVETOR_REVOCATION_URL") ?? "https://updates.example/revoked.json";
+    const string ListUrl = "https://updates.example/revoked.json";
     const int RefreshHours = 24;
 
     /// Called from a background thread at launch. Silent on any failure — offline, timeout,

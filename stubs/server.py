@@ -1,14 +1,12 @@
 #!/usr/bin/env python3
-"""Local stand-in, for tests only, for three outside services ZENVETOR calls:
-the licence verifier (License.VerifyUrl), the account service (Account.Url) and
-the revoked-serials list (Revocation.ListUrl). It never grants anything: the
+"""Local stand-in, for tests only, for two outside services ZENVETOR calls:
+the licence verifier (License.VerifyUrl) and the account service (Account.Url). It never grants anything: the
 verifier always refuses the key, and the account service always says "no Plus".
 
 Start:  python3 stubs/server.py --port 8765     (binds 127.0.0.1 only; Ctrl+C stops it)
 Point the program at it (plain http, no TLS):
   ZENVETOR_VERIFY_URL=http://127.0.0.1:8765/verify
   ZENVETOR_ACCOUNT_URL=http://127.0.0.1:8765/account      (no trailing slash)
-  ZENVETOR_REVOCATION_URL=http://127.0.0.1:8765/revoked.json
 Routes:
   POST /verify (also /v2/licenses/verify)  -> 404 {"success": false, "message": ...}
        a 4xx with a JSON body is what VerifyGumroad reads as "invalid";
@@ -16,18 +14,12 @@ Routes:
   POST /account/functions/v1/my-license    -> 200 {"key": null, "play": null, ...}
        reachable, but no Plus code: MyPlayPlus -> null, MyLicense -> null.
   any other /account/...                   -> 401 JSON error (sign-in, token, backups, rpc, ...)
-  GET  /revoked.json                       -> contents of stubs/revoked.json, read on every
-       request and sent as-is (so tests may edit it); 404 when the file is missing.
 """
 import argparse
 import json
-import os
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
-
-HERE = os.path.dirname(os.path.abspath(__file__))
-REVOKED_FILE = os.path.join(HERE, "revoked.json")
 
 VERIFY_PATHS = ("/verify", "/v2/licenses/verify")
 ACCOUNT_PREFIX = "/account"
@@ -76,28 +68,18 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(401, {"code": 401, "error": "unauthorized",
                                     "message": "test stub: %s %s is not available" % (self.command, sub)})
 
-        if path == "/revoked.json":
-            if self.command not in ("GET", "HEAD"):
-                return self.reply(405, {"message": "GET only"})
-            try:
-                with open(REVOKED_FILE, "rb") as f:
-                    data = f.read()
-            except OSError:
-                return self.reply(404, {"message": "revoked.json not found"})
-            return self.reply(200, data)
-
         return self.reply(404, {"message": "no such route: %s" % path})
 
     do_GET = do_POST = do_PUT = do_PATCH = do_DELETE = do_HEAD = route
 
 
 def main():
-    ap = argparse.ArgumentParser(description="Local test stand-in for ZENVETOR's licence, account and revocation services.")
+    ap = argparse.ArgumentParser(description="Local test stand-in for ZENVETOR's licence and account services.")
     ap.add_argument("--port", type=int, default=8765)
     args = ap.parse_args()
     srv = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     srv.daemon_threads = True
-    print("ZENVETOR test stub on http://127.0.0.1:%d (verify, account, revoked.json)" % srv.server_address[1],
+    print("ZENVETOR test stub on http://127.0.0.1:%d (verify, account)" % srv.server_address[1],
           file=sys.stderr, flush=True)
     try:
         srv.serve_forever()

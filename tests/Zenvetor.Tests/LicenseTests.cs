@@ -83,26 +83,36 @@ namespace Zenvetor.Tests
         }
 
         [Fact]
-        public void ARefusedKeyIsInvalidAndUnlocksNoPack()
+        public void AnAccountKeyTheAccountDoesNotHoldIsInvalidAndRecordsNoProof()
         {
-            string email;
-            var s = new Settings { addons = new List<string>() };
-            Assert.Equal("invalid", License.Activate("SHOP-KEY-1", s, out email));
-            Assert.Equal("invalid", License.ActivateForProduct("SHOP-KEY-1", "prod-deep", out email));
-            Assert.Equal("", email);
-            Assert.Equal("offline", Elsewhere.Run("ZENVETOR_VERIFY_URL", e => e.Activate("SHOP-KEY-1")));
+            SignIn();
+            try
+            {
+                EntitlementCache.Clear(AccountKey);
+                string email, source;
+                Assert.Equal("invalid", License.Activate(AccountKey, out email, out source));
+                Assert.Equal("", email);
+                Assert.False(EntitlementCache.IsValid(AccountKey));
+                Assert.False(PlusWith(AccountKey).IsPlus);
+            }
+            finally { Account.SignOut(); }
         }
 
         [Fact]
-        public void AnOfflineKeyRefreshesTheRevokedListBeforeItIsRefused()
+        public void OnlyAnAccountKeyAsksTheAccountServiceAndAPackKeyGoesToTheVerifier()
         {
-            var s = new Settings { revokedSerials = new List<string>(), revokedChecked = DateTime.UtcNow.ToString("o") };
-            string email;
-            Assert.Equal("invalid", License.Activate("ZENVETOR1.bm90LXNpZ25lZA.c2ln", s, out email));
-            var served = (object[])((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
-                File.ReadAllText(Path.Combine(Elsewhere.Repo, "stubs", "revoked.json"))))["serials"];
-            Assert.NotEmpty(served);
-            Assert.Equal(Array.ConvertAll(served, o => ((string)o).ToUpperInvariant()), s.revokedSerials);
+            SignIn();
+            try
+            {
+                // With the account service unreachable, an account key is "offline"; any other key is
+                // "invalid" at once.
+                Assert.Equal("offline", Elsewhere.Run("ZENVETOR_ACCOUNT_URL", e => e.Activate(AccountKey)));
+                Assert.Equal("invalid", Elsewhere.Run("ZENVETOR_ACCOUNT_URL", e => e.Activate("SHOP-KEY-1")));
+                string email;
+                Assert.Equal("invalid", License.ActivateForProduct("SHOP-KEY-1", "prod-deep", out email));
+                Assert.Equal("offline", Elsewhere.Run("ZENVETOR_VERIFY_URL", e => e.ActivateForProduct("SHOP-KEY-1")));
+            }
+            finally { Account.SignOut(); }
         }
 
         [Fact]
@@ -160,8 +170,15 @@ namespace Zenvetor.Tests
 
         public string Activate(string key)
         {
+            Account.Load();
+            string email, source;
+            return License.Activate(key, out email, out source);
+        }
+
+        public string ActivateForProduct(string key)
+        {
             string email;
-            return License.Activate(key, new Settings(), out email);
+            return License.ActivateForProduct(key, "prod-deep", out email);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Zenvetor.Tests
                     Path.Combine(Path.GetTempPath(), "zenvetor-tests-" + Guid.NewGuid().ToString("N")));
             // The outside servers are the local stand-in (stubs/server.py), never the real ones.
             string stub = Environment.GetEnvironmentVariable("ZENVETOR_STUB_URL") ?? "http://127.0.0.1:8765";
-            foreach (var v in new[] { "ZENVETOR_VERIFY_URL=/verify", "ZENVETOR_ACCOUNT_URL=/account", "ZENVETOR_REVOCATION_URL=/revoked.json" })
+            foreach (var v in new[] { "ZENVETOR_VERIFY_URL=/verify", "ZENVETOR_ACCOUNT_URL=/account" })
             {
                 string[] kv = v.Split('=');
                 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(kv[0])))
