@@ -5,7 +5,8 @@
  * winmm signals an event and FeedLoop refills that buffer through Fill. The sample state lives in
  * fields shared by the caller's thread and the feeder; _gate guards them everywhere except where
  * SetVolume writes the target amplitude. Playback ends when the session frame count or a requested
- * stop fade reaches zero, and Close then takes back and frees every buffer.
+ * stop fade reaches zero and every queued buffer has been played, and Close then takes back and
+ * frees every buffer.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -126,7 +127,7 @@ namespace Zenvetor
                 // Convert the fade duration to a frame count up front.
                 _stopFadeTotal = fadeMs * (long)SampleRate / 1000;
                 // Fill scales each frame by _stopFadeLeft / _stopFadeTotal and counts down (500 ms
-                // gives 22,050 frames); at zero, FeedLoop closes the device.
+                // gives 22,050 frames); at zero, FeedLoop closes the device once the fade is heard.
                 _stopFadeLeft = _stopFadeTotal;
             }
         }
@@ -156,6 +157,11 @@ namespace Zenvetor
                     // means that limit is not in use.
                     if (_framesLeft == 0 || _stopFadeLeft == 0)
                     {
+                        // Closed only once every queued buffer has come back done, so the end is heard.
+                        bool queued = false;
+                        for (int i = 0; i < BufferCount; i++)
+                            queued |= (((WAVEHDR)Marshal.PtrToStructure(_hdrs[i], typeof(WAVEHDR))).dwFlags & WHDR_DONE) == 0;
+                        if (queued) continue;
                         // Only running out of session frames counts as a natural end, and
                         // _endedFired keeps it to one event.
                         bool natural = _framesLeft == 0 && !_endedFired;

@@ -151,7 +151,7 @@ namespace Zenvetor
         private int _lastQuad = -1;
         private readonly Random _rng = new Random();
 
-        // Whether the host reports something to hear clip audio through; clips play muted otherwise.
+        // Set by the host on the first overlay it builds, so a clip is heard once; the others play muted.
         public bool PlaysSound = false;
 
         // Sanctuary (safe mode): while set, the sanctNo* settings keep photos, phrases or videos
@@ -851,7 +851,7 @@ namespace Zenvetor
                 string vpath = vids[_videoIdx];
 
                 // Muted when the settings or the clip say so, when a volume is zero, or when
-                // the host has nothing to play sound through.
+                // another overlay plays the clip sound.
                 int vClip = _cfg.videoVolume.HasValue ? _cfg.videoVolume.Value : 100;
                 int cClip;
                 if (_cfg.videoClipVolume == null || !_cfg.videoClipVolume.TryGetValue(vpath, out cClip))

@@ -310,6 +310,7 @@ namespace Zenvetor
                 Rect target = new Rect(wa.X / dpiScale, wa.Y / dpiScale, wa.Width / dpiScale, wa.Height / dpiScale);
 
                 OverlayWindow ow = new OverlayWindow(_cfg, _fontDir, target);
+                ow.PlaysSound = _overlays.Count == 0; // clip sound from the first overlay only, so it is heard once
                 ow.Show();
                 _overlays.Add(ow);
             }
@@ -368,7 +369,7 @@ namespace Zenvetor
 
         public static string VoiceDir
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENVETOR", "voice"); }
+            get { return Path.Combine(Store.LocalDir, "voice"); }
         }
 
         static void ApplyVoice()

@@ -194,7 +194,15 @@ namespace Zenvetor
                 {
                     Monitor.Enter(_gate, ref lk);
                     if (_closing || _dev == IntPtr.Zero) break;
-                    if (_stopFadeLeft == 0) { Close(); FireFinished(); break; }
+                    if (_stopFadeLeft == 0)
+                    {
+                        // Closed only once every queued buffer has come back done, so the end is heard.
+                        bool queued = false;
+                        for (int k = 0; k < BufferCount; k++)
+                            queued |= (((WAVEHDR)Marshal.PtrToStructure(_hdrs[k], typeof(WAVEHDR))).dwFlags & WHDR_DONE) == 0;
+                        if (queued) continue;
+                        Close(); FireFinished(); break;
+                    }
                     for (int k = 0; k < BufferCount; k++)
                     {
                         var hdr = (WAVEHDR)Marshal.PtrToStructure(_hdrs[k], typeof(WAVEHDR));
@@ -274,7 +282,7 @@ namespace Zenvetor
             else _idx = (_idx + 1) % _files.Count;
             _last = _idx;
             var data = LoadWavMono(_files[_idx]);
-            if (data == null || data.Length == 0) { _consecutiveFailures++; _clip = null; return; }
+            if (data == null || data.Length == 0) { _consecutiveFailures++; _clip = null; _played++; return; }
             _consecutiveFailures = 0;
             _clip = data; _clipPos = 0; _played++;
         }

@@ -50,7 +50,7 @@ namespace Zenvetor.Tests
         }
 
         [Fact]
-        public void StopFadesOutAndRaisesNothing()
+        public void SoundAndVoiceStopsFadeToSilenceBeforeTheDeviceCloses()
         {
             string wav = Capture("stop.wav");
             var player = new BinauralPlayer();
@@ -58,15 +58,27 @@ namespace Zenvetor.Tests
             player.SessionEnded += delegate { Interlocked.Increment(ref ended); };
             player.Start(240, 10, 80, 0);
             Thread.Sleep(700);
-            player.Stop(1000);
-            Thread.Sleep(1800);
+            player.Stop(400);   // as Program.StopSound(400)
+            Thread.Sleep(1200);
             long length = new FileInfo(wav).Length;
             Thread.Sleep(300);
             Assert.Equal(length, new FileInfo(wav).Length);   // the device is closed
             Assert.Equal(0, ended);
-            short[] pcm = ReadPcm(wav, 2);
+            AssertEndsInSilence(ReadPcm(wav, 2));
+
+            string voice = Capture("voice-stop.wav");
+            var clips = new VoicePlayer();
+            clips.Start(new List<string> { WriteTone("long.wav", 300, 3) }, false, 0, 100, true);
+            Thread.Sleep(900);
+            clips.Stop(200);    // as Program.StopVoice(200)
+            Assert.True(SpinWait.SpinUntil(() => !clips.IsPlaying, 3000));
+            AssertEndsInSilence(ReadPcm(voice, 2));
+        }
+
+        static void AssertEndsInSilence(short[] pcm)
+        {
             double end = pcm.Length / 2.0 / Rate;
-            Assert.True(Rms(pcm, 2, 0, end - 0.1, end) < 0.7 * Rms(pcm, 2, 0, 0.3, 0.6));
+            Assert.True(Rms(pcm, 2, 0, end - 0.01, end) < 0.1 * Rms(pcm, 2, 0, 0.3, 0.6));
         }
 
         [Fact]
@@ -91,20 +103,32 @@ namespace Zenvetor.Tests
         [Fact]
         public void VoicePlaysTheClipsInOrderPassesOverABadFileAndFinishesAPreview()
         {
-            string low = WriteTone("low.wav", 300, 0.5), high = WriteTone("high.wav", 600, 0.5);
+            string low = WriteTone("low.wav", 300, 0.5), high = WriteTone("high.wav", 600, 0.75);
             string bad = Path.Combine(_dir, "bad.wav");
             File.WriteAllText(bad, "RIFF but not really a wave file at all, just text");
             string wav = Capture("voice.wav");
             var player = new VoicePlayer();
             int finished = 0;
             player.Finished += delegate { Interlocked.Increment(ref finished); };
-            player.Start(new List<string> { low, bad, high }, false, 0.1, 100, false);
+            player.Start(new List<string> { low, bad, high }, false, 0, 100, false);
 
             Assert.True(SpinWait.SpinUntil(() => finished > 0, 6000));
             Assert.False(player.IsPlaying);
             short[] pcm = ReadPcm(wav, 2);
             Assert.InRange(Frequency(pcm, 2, 0, 0.1, 0.4), 295, 305);
-            Assert.InRange(Frequency(pcm, 2, 0, 0.7, 1.0), 595, 605);
+            Assert.InRange(Frequency(pcm, 2, 0, 0.6, 1.1), 595, 605);
+            // The last clip is heard to its end (0.5 s, then 0.75 s), and the bad file's turn
+            // counts, so nothing plays after it.
+            int last = pcm.Length - 2;
+            while (last > 0 && Math.Abs((int)pcm[last]) < 50) last -= 2;
+            Assert.InRange(last / 2.0 / Rate, 1.23, 1.26);
+
+            // A preview of an unreadable file ends as well.
+            var preview = new VoicePlayer();
+            int done = 0;
+            preview.Finished += delegate { Interlocked.Increment(ref done); };
+            preview.Start(new List<string> { bad }, false, 0, 100, false);
+            Assert.True(SpinWait.SpinUntil(() => done > 0, 3000));
         }
 
         [Fact]
