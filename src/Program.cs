@@ -67,7 +67,6 @@ namespace Zenvetor
         static string _pendingPack;
         // A start-up downgrade found before the page was ready; posted once it is.
         static System.Collections.Generic.Dictionary<string, object> _pendingDowngrade;
-        static bool _pageReady;
 
         [STAThread]
         public static void Main()
@@ -193,7 +192,6 @@ namespace Zenvetor
             _settingsWin.RecheckLicenseRequested += delegate { RunLicenseCheck(true); };
             _settingsWin.UiReady += delegate
             {
-                _pageReady = true;
                 if (_pendingDowngrade != null) { _settingsWin.PostMessageObj(_pendingDowngrade); _pendingDowngrade = null; }
                 if (_pendingPack == null) return;
                 string p = _pendingPack;
@@ -1014,7 +1012,7 @@ namespace Zenvetor
 
                         var n = new System.Collections.Generic.Dictionary<string, object>();
                         n["type"] = "downgraded"; n["reason"] = reason;
-                        if (_pageReady) _settingsWin.PostMessageObj(n); else _pendingDowngrade = n;
+                        if (_settingsWin.WebReady) _settingsWin.PostMessageObj(n); else _pendingDowngrade = n;
                         _settingsWin.ShowAndFocus();
                     }
                     else if (userRequested)

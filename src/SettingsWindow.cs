@@ -34,6 +34,8 @@ namespace Zenvetor
         private readonly string _uiDir;
         private readonly JavaScriptSerializer _ser = new JavaScriptSerializer();
         private bool _webReady;
+        /// <summary>The page has posted "ready"; PostJson drops messages until then.</summary>
+        public bool WebReady { get { return _webReady; } }
 
         /// <summary>Set when the app really exits so OnClosing doesn't veto it.</summary>
         public bool AllowClose;
