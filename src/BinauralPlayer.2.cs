@@ -7,7 +7,7 @@ namespace Zenvetor {
     /// Continuous stereo sound through waveOut at 44.1kHz, 2ch 16-bit. Binaural mode: L = carrier,
     /// R = carrier + beat. Bilateral mode: a soft noise or a tone panned slowly from side to side.
     /// Four 0.1s blocks are refilled whenever waveOut signals a finished block. A session timer fades
-    /// the sound out and raises SessionEnded.
+    /// the sound out and raises SessionEnded. Starting again first closes the session before.
     /// </summary>
     public class BinauralPlayer {
         struct WAVEFORMATEX { public short wFormatTag, nChannels; public int nSamplesPerSec, nAvgBytesPerSec; public short nBlockAlign, wBitsPerSample, cbSize; }
@@ -61,6 +61,8 @@ namespace Zenvetor {
 
         void Begin(double volume0to100, int sessionSeconds) {
             lock (_gate) {
+                Close(); // a session still playing gives up its device; nothing of its end carries over
+                _closing = false; _endedFired = false; _framesLeft = -1; _stopFadeLeft = -1;
                 _targetAmp = VolToAmp(volume0to100);
                 _amp = 0;
                 if (sessionSeconds > 0) {
@@ -70,7 +72,7 @@ namespace Zenvetor {
                 var fmt = new WAVEFORMATEX { wFormatTag = 1, nChannels = 2, nSamplesPerSec = SampleRate, wBitsPerSample = 16, nBlockAlign = 4, nAvgBytesPerSec = SampleRate * 4 };
                 _wakeup = new AutoResetEvent(false);
                 int mr = waveOutOpen(out _dev, new IntPtr(-1), ref fmt, _wakeup.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, CALLBACK_EVENT);
-                if (mr != 0) { throw new InvalidOperationException("waveOutOpen failed: " + mr); }
+                if (mr != 0) { _wakeup.Close(); throw new InvalidOperationException("waveOutOpen failed: " + mr); }
                 int sz = Marshal.SizeOf(typeof(WAVEHDR));
                 _bufs = new byte[BufferCount][]; _pins = new GCHandle[BufferCount]; _hdrs = new IntPtr[BufferCount];
                 int bytes = BufferFrames * 4;
@@ -85,7 +87,7 @@ namespace Zenvetor {
                     waveOutWrite(_dev, _hdrs[i], sz);
                 }
                 _feeder = new Thread(FeedLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
-                _feeder.Start();
+                _feeder.Start(_wakeup); // the feeder waits on its own session's event
             }
         }
 
@@ -101,13 +103,17 @@ namespace Zenvetor {
         }
         static double VolToAmp(double v) { v = Math.Max(0, Math.Min(100, v)) / 100.0; return Math.Pow(v, 1.3) * MaxAmp; }
 
-        void FeedLoop() {
+        void FeedLoop(object wakeup) {
             int sz = Marshal.SizeOf(typeof(WAVEHDR));
             while (!_closing) {
-                _wakeup.WaitOne(200); // event fires on each buffer completion (+ periodic for the timer)
+                // event fires on each buffer completion (+ periodic for the timer); Close disposes it
+                try { ((AutoResetEvent)wakeup).WaitOne(200); } catch (ObjectDisposedException) { break; }
                 lock (_gate) {
-                    if (_closing || _dev == IntPtr.Zero) { break; }
+                    if (_closing || _dev == IntPtr.Zero || wakeup != _wakeup) { break; } // a newer session has its own feeder
                     if (_framesLeft == 0 || _stopFadeLeft == 0) {
+                        bool queued = false; // close only once every queued block is heard
+                        for (int i = 0; i < BufferCount; i++) { queued |= (((WAVEHDR)Marshal.PtrToStructure(_hdrs[i], typeof(WAVEHDR))).dwFlags & WHDR_DONE) == 0; }
+                        if (queued) { continue; }
                         bool natural = (_framesLeft == 0) && !_endedFired;
                         if (natural) { _endedFired = true; }
                         Close();
@@ -174,6 +180,7 @@ namespace Zenvetor {
             }
             waveOutClose(_dev);
             _dev = IntPtr.Zero;
+            _wakeup.Close();
         }
     }
 }

@@ -6,7 +6,8 @@
  * fields shared by the caller's thread and the feeder; _gate guards them everywhere except where
  * SetVolume writes the target amplitude. Playback ends when the session frame count or a requested
  * stop fade reaches zero and every queued buffer has been played, and Close then takes back and
- * frees every buffer.
+ * frees every buffer and the event. A player may be started again; Begin first closes the session
+ * before it.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -21,8 +22,8 @@ namespace Zenvetor
     public class BinauralPlayer
     {
         /// <summary>
-        /// Raised at most once, on a thread-pool thread, when the session's frame count runs out; a
-        /// stop that ends playback first does not raise it.
+        /// Raised at most once a session, on a thread-pool thread, when the session's frame count runs
+        /// out; a stop that ends playback first does not raise it.
         /// </summary>
         public event Action SessionEnded;
         public void Start(double carrierHz, double beatHz, double volume0to100, int sessionSeconds)
@@ -56,6 +57,9 @@ namespace Zenvetor
         {
             lock (_gate)
             {
+                // A session still playing gives up its device, and nothing of its end carries over.
+                Close();
+                _closing = false; _endedFired = false; _framesLeft = -1; _stopFadeLeft = -1;
                 _targetAmp = VolToAmp(volume0to100);
                 // The live amplitude starts at zero and Fill ramps it toward the target, so every
                 // start fades in rather than clicking.
@@ -80,7 +84,7 @@ namespace Zenvetor
                 // Device id -1 selects the wave mapper, and CALLBACK_EVENT makes winmm signal
                 // _wakeup whenever a buffer completes; FeedLoop waits on that signal.
                 int rc = waveOutOpen(out _dev, (IntPtr)(-1), ref fmt, _wakeup.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, CALLBACK_EVENT);
-                if (rc != 0) throw new InvalidOperationException("waveOutOpen failed: " + rc);
+                if (rc != 0) { _wakeup.Close(); throw new InvalidOperationException("waveOutOpen failed: " + rc); }
 
                 _bufs = new byte[BufferCount][];
                 _pins = new GCHandle[BufferCount];
@@ -103,9 +107,9 @@ namespace Zenvetor
                     waveOutWrite(_dev, _hdrs[i], Marshal.SizeOf(typeof(WAVEHDR)));
                 }
 
-                // A dedicated thread refills buffers whenever winmm signals the event.
+                // A dedicated thread refills buffers whenever winmm signals the event, its own session's.
                 _feeder = new Thread(FeedLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
-                _feeder.Start();
+                _feeder.Start(_wakeup);
             }
         }
 
@@ -141,18 +145,19 @@ namespace Zenvetor
             return Math.Pow(v, 1.3) * MaxAmp;
         }
 
-        private void FeedLoop()
+        private void FeedLoop(object wakeup)
         {
             int hdrSize = Marshal.SizeOf(typeof(WAVEHDR));
             while (!_closing)
             {
                 // Waits for winmm's completion signal for at most 200 ms, so the end conditions
-                // are rechecked even without a signal.
-                _wakeup.WaitOne(200);
+                // are rechecked even without a signal. Close disposes the event with its session.
+                try { ((AutoResetEvent)wakeup).WaitOne(200); } catch (ObjectDisposedException) { break; }
                 lock (_gate)
                 {
-                    // The device has already been closed, so every call below would fault.
-                    if (_closing || _dev == IntPtr.Zero) break;
+                    // The device has already been closed, so every call below would fault; a
+                    // newer session has a feeder of its own.
+                    if (_closing || _dev == IntPtr.Zero || wakeup != _wakeup) break;
                     // A count at zero means Fill has already written silence up to the end; -1
                     // means that limit is not in use.
                     if (_framesLeft == 0 || _stopFadeLeft == 0)
@@ -293,6 +298,7 @@ namespace Zenvetor
             // Stop and FeedLoop treat the player as stopped.
             waveOutClose(_dev);
             _dev = IntPtr.Zero;
+            _wakeup.Close();
         }
 
         #region winmm interop

@@ -137,7 +137,7 @@ namespace Zenvetor
                 };
                 _wakeup = new AutoResetEvent(false);
                 int r = waveOutOpen(out _dev, new IntPtr(-1), ref fmt, _wakeup.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, CALLBACK_EVENT);
-                if (r != 0) { _dev = IntPtr.Zero; return; }
+                if (r != 0) { _dev = IntPtr.Zero; _wakeup.Close(); _wakeup = null; return; }
                 int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
                 _bufs = new byte[BufferCount][];
                 _pins = new GCHandle[BufferCount];
@@ -154,7 +154,7 @@ namespace Zenvetor
                     waveOutWrite(_dev, _hdrs[k], whdrSz);
                 }
                 _feeder = new Thread(FeedLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
-                _feeder.Start();
+                _feeder.Start(_wakeup); // the feeder waits on its own session's event
             }
             finally { if (lk) Monitor.Exit(_gate); }
         }
@@ -183,17 +183,17 @@ namespace Zenvetor
             return Math.Pow(v, 1.3) * MaxAmp;
         }
 
-        private void FeedLoop()
+        private void FeedLoop(object wakeup)
         {
             int whdrSz = Marshal.SizeOf(typeof(WAVEHDR));
             while (!_closing)
             {
-                _wakeup.WaitOne(200);
+                try { ((AutoResetEvent)wakeup).WaitOne(200); } catch (ObjectDisposedException) { break; } // closed by Close
                 bool lk = false;
                 try
                 {
                     Monitor.Enter(_gate, ref lk);
-                    if (_closing || _dev == IntPtr.Zero) break;
+                    if (_closing || _dev == IntPtr.Zero || wakeup != _wakeup) break; // a newer session has its own feeder
                     if (_stopFadeLeft == 0)
                     {
                         // Closed only once every queued buffer has come back done, so the end is heard.

@@ -47,6 +47,25 @@ namespace Zenvetor.Tests
             short[] pcm = ReadPcm(wav, 2);
             Assert.InRange(Frequency(pcm, 2, 0, 0.2, 1.2), 238, 242);   // without Plus: alpha, 240 Hz
             Assert.InRange(Frequency(pcm, 2, 1, 0.2, 1.2), 248, 252);   // + the 10 Hz beat
+
+            // The same player again: an unlimited session after the timed one is heard past its
+            // first 400 ms, and one started over it closes its device at once.
+            string open = Capture("open.wav");
+            player.Start(beat, carrier, 80, 0);
+            Thread.Sleep(1000);
+            Capture("replaced.wav");
+            player.Start(beat, carrier, 80, 0);
+            long length = new FileInfo(open).Length;
+            Thread.Sleep(300);
+            Assert.Equal(length, new FileInfo(open).Length);
+            Assert.True(Rms(ReadPcm(open, 2), 2, 0, 0.6, 0.9) > 1000);
+            // A timed session after a faded stop is heard, and its end is raised again.
+            player.Stop(300);
+            Thread.Sleep(800);
+            string again = Capture("again.wav");
+            player.Start(beat, carrier, 80, 1);
+            Assert.True(SpinWait.SpinUntil(() => ended == 2, 4000));
+            Assert.True(Rms(ReadPcm(again, 2), 2, 0, 0.2, 0.5) > 1000);
         }
 
         [Fact]
