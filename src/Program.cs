@@ -347,8 +347,8 @@ namespace Zenvetor
             StopSound(200);
             try
             {
-                _sound = new BinauralPlayer();
-                _sound.SessionEnded += OnSoundSessionEnded;
+                var player = _sound = new BinauralPlayer();
+                _sound.SessionEnded += delegate { OnSoundSessionEnded(player); };
                 int minutes = (int)(_cfg.soundTimer * 60); // soundTimer reads in hours, the engine in minutes
                 if (bilateral) _sound.StartBilateral(pulseHz, mono, _cfg.soundVolume, minutes);
                 else _sound.Start(beat, carrier, _cfg.soundVolume, minutes);
@@ -422,13 +422,17 @@ namespace Zenvetor
             catch (Exception ex) { Log(ex.ToString()); }
         }
 
-        // Runs on the audio thread, which the settings window can't touch - hand it back.
+        // Runs on the audio thread, which the settings window can't touch - hand it back. The
+        // player calls this under its lock, which StopPreview's Stop waits for, so _preview is
+        // still the one that finished.
         static void OnPreviewFinished()
         {
             try
             {
+                var done = _preview;
                 _app.Dispatcher.BeginInvoke(new Action(delegate
                 {
+                    if (_preview != done) return;
                     _preview = null;
                     _previewPath = null;
                     PostPreviewState(false, null);
@@ -538,10 +542,11 @@ namespace Zenvetor
         // released its device - this is the app catching up with that, so the next edit
         // doesn't hand it a timer that's already fired. Brought onto the UI thread, since
         // _cfg and the window are only ever touched there.
-        static void OnSoundSessionEnded()
+        static void OnSoundSessionEnded(BinauralPlayer player)
         {
             _app.Dispatcher.BeginInvoke(new Action(delegate
             {
+                if (_sound != player) return;   // a player that settings have since replaced
                 _sound = null;
                 _soundSig = null;
                 _cfg.soundOn = false;

@@ -76,7 +76,8 @@ namespace Zenvetor
 			catch (Exception)
 			{
 				_player = null;
-				return true;
+				_after = null;
+				return false;
 			}
 			Playing = id;
 			// Fires at 9300 ms, so the 700 ms fade ends near the 10000 ms length.
