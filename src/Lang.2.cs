@@ -154,9 +154,9 @@ namespace Zenvetor
             }
             catch (FormatException)
             {
-                // The English line gets no Counted pass; if it too fails to format, the exception
-                // reaches the caller.
-                return string.Format(en, args);
+                // The English line gets the same Counted pass; if it too fails to format, the
+                // exception reaches the caller.
+                return string.Format(Counted(en, args), args);
             }
         }
 

@@ -106,10 +106,10 @@ namespace Zenvetor
             if (_t == null || !_t.TryGetValue(en, out s)) s = en;
             // Without arguments the string is returned unformatted, so braces stay literal.
             if (args.Length == 0) return s;
-            // A translation that string.Format cannot parse is replaced by the English text
-            // formatted with the same arguments.
+            // A translation that string.Format cannot parse is replaced by the English text,
+            // counted and formatted with the same arguments.
             try { return string.Format(Counted(s, args), args); }
-            catch (FormatException) { return string.Format(en, args); }
+            catch (FormatException) { return string.Format(Counted(en, args), args); }
         }
 
         /// <summary>

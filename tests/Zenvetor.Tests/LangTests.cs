@@ -68,6 +68,13 @@ namespace Zenvetor.Tests
             Assert.Equal(few.Substring(2), Lang.T(Screens, 22).Substring(3));   // 22 is few too
             Assert.Equal(many.Substring(2), Lang.T(Screens, 12).Substring(3));  // 12 is many
             Assert.Equal(3, new HashSet<string> { one.Substring(2), few.Substring(2), many.Substring(2) }.Count);
+
+            // A translation that won't format gives the English, counted.
+            string ui = Path.Combine(Path.GetTempPath(), "zenvetor-ui-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(ui, "i18n"));
+            File.WriteAllText(Path.Combine(ui, "i18n", "xx.json"), "{\"strings\": {\"" + Screens + "\": \"{0 ekran\"}}");
+            Lang.Load(ui, "xx");
+            Assert.Equal("2 screens attached", Lang.T(Screens, 2));
         }
 
         [Fact]
