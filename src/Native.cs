@@ -72,10 +72,22 @@ namespace Zenvetor {
         /// that many characters into it.
         /// </summary>
         [DllImport("user32.dll", CharSet = CharSet.Auto)] public static extern int GetClassName(IntPtr hWnd, StringBuilder name, int maxCount);
+        /// <summary>
+        /// 32-bit user32 has no ...LongPtr exports; there the pointer-sized value is the LONG of
+        /// GetWindowLong and SetWindowLong.
+        /// </summary>
+        public static IntPtr GetWindowLongPtr(IntPtr hWnd, int index)
+        { return IntPtr.Size == 8 ? GetWindowLongPtr64(hWnd, index) : GetWindowLong32(hWnd, index); }
+        public static IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong)
+        { return IntPtr.Size == 8 ? SetWindowLongPtr64(hWnd, index, newLong) : SetWindowLong32(hWnd, index, newLong); }
         [DllImport("user32.dll", EntryPoint="GetWindowLongPtr")]
-        public static extern IntPtr GetWindowLongPtr(IntPtr hWnd, int index);
+        private static extern IntPtr GetWindowLongPtr64(IntPtr hWnd, int index);
+        [DllImport("user32.dll", EntryPoint="GetWindowLong")]
+        private static extern IntPtr GetWindowLong32(IntPtr hWnd, int index);
         [DllImport("user32.dll", EntryPoint="SetWindowLongPtr")]
-        public static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong);
+        private static extern IntPtr SetWindowLongPtr64(IntPtr hWnd, int index, IntPtr newLong);
+        [DllImport("user32.dll", EntryPoint="SetWindowLong")]
+        private static extern IntPtr SetWindowLong32(IntPtr hWnd, int index, IntPtr newLong);
         [DllImport("user32.dll")] public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter,
             int X, int Y, int cx, int cy, uint uFlags);
 
