@@ -146,7 +146,7 @@ namespace Zenvetor
         /// </summary>
         private int _quadIdx;
         /// <summary>
-        /// Written only by the random branch of ApplyPosition; -1 until that has run.
+        /// Written by the cycle and random branches of ApplyPosition; -1 until one has run.
         /// </summary>
         private int _lastQuad = -1;
         private readonly Random _rng = new Random();
@@ -270,8 +270,8 @@ namespace Zenvetor
             // applies.
             _timer.Tick += (s, e) => { _timer.Stop(); _prepareDue = true; HookFrames(); };
             // CompositionTarget.Rendering is a static event, so a handler left hooked would keep
-            // this window reachable after close.
-            Closed += (s, e) => { _timer.Stop(); CancelPending(); };
+            // this window reachable after close; the other timers stop too, so none re-hooks it.
+            Closed += (s, e) => { _timer.Stop(); _topGuard.Stop(); _liveEnd.Stop(); StopVideo(); CancelPending(); };
 
             // _videoStop ends a clip when its reveal is over, _videoWait gives up on a clip that
             // does not open within four seconds, and _topGuard re-asserts topmost every two
@@ -690,7 +690,7 @@ namespace Zenvetor
             _textStack.Visibility = Visibility.Visible;
             _image.Visibility = Visibility.Collapsed;
             ApplyTextStyle();
-            // Live placement reuses the last random corner instead of drawing a new one.
+            // Live placement reuses the last corner instead of drawing a new one.
             ApplyPosition(live: true);
             EnsureTopmost();
 
@@ -982,8 +982,8 @@ namespace Zenvetor
             // through the tests below to the top-left offsets.
             if (mode == "fixed") quad = _cfg.posFixed;
             else if (live && (mode == "cycle" || mode == "random"))
-                quad = Quads[Math.Max(0, _lastQuad) % 4];   // LIVE keeps the last random spot
-            else if (mode == "cycle") { quad = Quads[_quadIdx % 4]; _quadIdx++; }
+                quad = Quads[Math.Max(0, _lastQuad) % 4];   // LIVE keeps the last spot
+            else if (mode == "cycle") { _lastQuad = _quadIdx % 4; quad = Quads[_lastQuad]; _quadIdx++; }
             else if (mode == "random")
             {
                 int i = _rng.Next(4);

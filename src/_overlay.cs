@@ -70,6 +70,7 @@ namespace Zenvetor
             _topGuard = new DispatcherTimer();
             _topGuard.Interval = TimeSpan.FromSeconds(2);
             _topGuard.Tick += (s, e) => { if (_box.Opacity > 0.01) EnsureTopmost(); };
+            Closed += (s, e) => { _timer.Stop(); _topGuard.Stop(); }; // a ticking timer would keep a closed window alive
             SourceInitialized += OnSourceInitialized;
         }
 
