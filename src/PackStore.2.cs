@@ -29,8 +29,10 @@ public static class PackStore {
         try {
             if (!Directory.Exists(PacksDir)) return;
             foreach (string f in Directory.GetFiles(PacksDir, "*.somotepack")) {
-                PackManifest m = ParseAndVerify(ReadCapped(f));
-                if (m != null) { ExtractAssets(m); _packs.Add(m); }
+                try { // one unreadable or oversized file is skipped, not the rest of the scan
+                    PackManifest m = ParseAndVerify(ReadCapped(f));
+                    if (m != null) { ExtractAssets(m); _packs.Add(m); }
+                } catch { }
             }
         } catch { }
     }
@@ -69,6 +71,8 @@ public static class PackStore {
             PackManifest m = ParseAndVerify(text);
             if (m == null || string.IsNullOrEmpty(m.id) || SafeId(m.id).Length == 0) { error = "That file isn’t a valid ZENVETOR pack (or it has been modified)."; return null; }
             Directory.CreateDirectory(PacksDir);
+            string assets = Path.Combine(PacksDir, SafeId(m.id)); // an update's images replace the old ones
+            if (Directory.Exists(assets)) Directory.Delete(assets, true);
             File.WriteAllText(Path.Combine(PacksDir, SafeId(m.id) + ".somotepack"), text.Trim());
             Load();
             return m;

@@ -160,11 +160,15 @@ namespace Zenvetor
                 if (!Directory.Exists(PacksDir)) return;
                 foreach (string f in Directory.GetFiles(PacksDir, "*.somotepack"))
                 {
-                    // Files that fail verification are dropped without notice; a throw, such as
-                    // ReadCapped's size limit, ends the scan and keeps the packs loaded so far.
-                    PackManifest m = ParseAndVerify(ReadCapped(f));
-                    // Find returns the first loaded pack with a given id.
-                    if (m != null) { ExtractAssets(m); _packs.Add(m); }
+                    // Files that fail verification are dropped without notice, and so is a file
+                    // that throws, such as at ReadCapped's size limit; the scan goes on.
+                    try
+                    {
+                        PackManifest m = ParseAndVerify(ReadCapped(f));
+                        // Find returns the first loaded pack with a given id.
+                        if (m != null) { ExtractAssets(m); _packs.Add(m); }
+                    }
+                    catch (Exception) { }
                 }
             }
             catch (Exception) { }
@@ -221,6 +225,10 @@ namespace Zenvetor
                 if (m == null || string.IsNullOrEmpty(m.id) || SafeId(m.id).Length == 0)
                 { error = "That file isn’t a valid ZENVETOR pack (or it has been modified)."; return null; }
                 Directory.CreateDirectory(PacksDir);
+                // An update's images replace the old ones, since ExtractAssets skips files that
+                // already exist.
+                string assets = Path.Combine(PacksDir, SafeId(m.id));
+                if (Directory.Exists(assets)) Directory.Delete(assets, true);
                 File.WriteAllText(Path.Combine(PacksDir, SafeId(m.id) + ".somotepack"), text.Trim());
                 // The reload makes the new pack visible and extracts its images; the returned
                 // manifest is the one parsed here, not the instance held in the list.
