@@ -71,8 +71,8 @@ public static class PackStore {
             PackManifest m = ParseAndVerify(text);
             if (m == null || string.IsNullOrEmpty(m.id) || SafeId(m.id).Length == 0) { error = "That file isn’t a valid ZENVETOR pack (or it has been modified)."; return null; }
             Directory.CreateDirectory(PacksDir);
-            string assets = Path.Combine(PacksDir, SafeId(m.id)); // an update's images replace the old ones
-            if (Directory.Exists(assets)) Directory.Delete(assets, true);
+            string assets = FolderFor(m.id); // an update's images replace the old ones
+            if (assets != null) Directory.Delete(assets, true);
             File.WriteAllText(Path.Combine(PacksDir, SafeId(m.id) + ".somotepack"), text.Trim());
             Load();
             return m;

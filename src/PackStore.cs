@@ -227,8 +227,8 @@ namespace Zenvetor
                 Directory.CreateDirectory(PacksDir);
                 // An update's images replace the old ones, since ExtractAssets skips files that
                 // already exist.
-                string assets = Path.Combine(PacksDir, SafeId(m.id));
-                if (Directory.Exists(assets)) Directory.Delete(assets, true);
+                string assets = FolderFor(m.id);
+                if (assets != null) Directory.Delete(assets, true);
                 File.WriteAllText(Path.Combine(PacksDir, SafeId(m.id) + ".somotepack"), text.Trim());
                 // The reload makes the new pack visible and extracts its images; the returned
                 // manifest is the one parsed here, not the instance held in the list.
