@@ -7,13 +7,13 @@ using System.IO;
 
 namespace Zenvetor
 {
-    /// <summary>相談タイル用の小さいサムネ（正方形クロップ＋圧縮JPEG）。メモリにキャッシュ。</summary>
+    /// <summary>Small thumbnails for the session tiles (square crop, compressed JPEG), cached in memory.</summary>
     public static class Thumbs
     {
         private static readonly Dictionary<string, string> _cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private const int Side = 132;
 
-        /// <summary>data:image/jpeg;base64,... を返す。失敗時は空文字。</summary>
+        /// <summary>Returns data:image/jpeg;base64,...; an empty string on failure.</summary>
         public static string Get(string path)
         {
             if (string.IsNullOrEmpty(path)) return "";
@@ -67,7 +67,7 @@ namespace Zenvetor
             return result;
         }
 
-        /// <summary>複数パスを一括でサムネ化（存在するものだけ）。</summary>
+        /// <summary>Thumbnails for several paths at once (only those that exist).</summary>
         public static Dictionary<string, string> Map(IEnumerable<string> paths)
         {
             var d = new Dictionary<string, string>();

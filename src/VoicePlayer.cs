@@ -7,11 +7,11 @@ using System.Threading;
 namespace Zenvetor
 {
     /// <summary>
-    /// WAV ファイル連続再生プレイヤー（WinMM waveOut 4バッファ + フィーダースレッド）。
+    /// Plays WAV files one after another (WinMM waveOut, 4 buffers and a feeder thread).
     /// </summary>
     public class VoicePlayer
     {
-        // ===== WinMM波形出力P/Invoke =====
+        // ===== WinMM wave output P/Invoke =====
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         internal struct WAVEFORMATEX
         {
@@ -55,16 +55,16 @@ namespace Zenvetor
         [DllImport("winmm.dll", EntryPoint = "waveOutClose")]
         private static extern int waveOutClose(IntPtr h);
 
-        // ===== 波形定数 =====
+        // ===== Format constants =====
         private const int SampleRate = 44100;
         private const int BufferFrames = 4410; // 100ms
         private const int BufferCount = 4;
         private const double MaxAmp = 0.9;
-        private const int EdgeFadeFrames = 220; // 片道5.0msの直線フェード
+        private const int EdgeFadeFrames = 220; // a 5.0 ms linear fade at each end of a clip
         private const int CALLBACK_EVENT = 0x00050000;
         private const int WHDR_DONE = 1;
 
-        // ===== 再生器状態 =====
+        // ===== Player state =====
         private IntPtr _dev = IntPtr.Zero;
         private readonly object _gate = new object();
         private Thread _feeder;
@@ -92,10 +92,10 @@ namespace Zenvetor
         private GCHandle[] _pins;
         private IntPtr[] _hdrs;
 
-        /// <summary>再生キュー消化時に1回発火（UIスレッド化はハンドラ側の責務）。</summary>
+        /// <summary>Raised once when the queue has played out (moving to the UI thread is the handler's job).</summary>
         public event Action Finished;
 
-        /// <summary>再生中かどうか。</summary>
+        /// <summary>Whether it is playing.</summary>
         public bool IsPlaying
         {
             get
@@ -106,7 +106,7 @@ namespace Zenvetor
             }
         }
 
-        /// <summary>再生を開始する（既に再生中ならデバイスはそのままでキューを差し替え）。</summary>
+        /// <summary>Starts playback (when already playing, keeps the device and replaces the queue).</summary>
         public void Start(IList<string> files, bool shuffle, double gapSeconds, double volume0to100, bool loop)
         {
             bool lk = false;
@@ -127,7 +127,7 @@ namespace Zenvetor
                 _clip = null; _clipPos = 0; _gapLeft = 0;
                 _consecutiveFailures = 0;
                 _stopFadeLeft = -1;
-                if (_dev != IntPtr.Zero) return; // 既存デバイスで再生を継続
+                if (_dev != IntPtr.Zero) return; // keep playing on the open device
                 _amp = 0;
                 _closing = false;
                 var fmt = new WAVEFORMATEX
@@ -159,10 +159,10 @@ namespace Zenvetor
             finally { if (lk) Monitor.Exit(_gate); }
         }
 
-        /// <summary>音量（0-100）を即時反映（滑らかに追従）。</summary>
+        /// <summary>Sets the volume (0-100) at once; the level follows it smoothly.</summary>
         public void SetVolume(double volume0to100) { _targetAmp = VolToAmp(volume0to100); }
 
-        /// <summary>再生を止める。fadeMs>0 なら直線フェード後に dev を閉じる。</summary>
+        /// <summary>Stops playback. With fadeMs > 0 the device closes after a linear fade.</summary>
         public void Stop(int fadeMs)
         {
             bool lk = false;
@@ -315,7 +315,7 @@ namespace Zenvetor
             _wakeup = null;
         }
 
-        /// <summary>16bit PCM WAV を 44.1kHz モノラル 16bit に読み込む。</summary>
+        /// <summary>Reads a 16-bit PCM WAV as 44.1 kHz 16-bit mono.</summary>
         public static short[] LoadWavMono(string path)
         {
             try
