@@ -100,19 +100,15 @@ namespace Zenvetor
         {
             get
             {
-                bool lk = false;
-                try { Monitor.Enter(_gate, ref lk); return _dev != IntPtr.Zero; }
-                finally { if (lk) Monitor.Exit(_gate); }
+                lock (_gate) return _dev != IntPtr.Zero;
             }
         }
 
         /// <summary>Starts playback (when already playing, keeps the device and replaces the queue).</summary>
         public void Start(IList<string> files, bool shuffle, double gapSeconds, double volume0to100, bool loop)
         {
-            bool lk = false;
-            try
+            lock (_gate)
             {
-                Monitor.Enter(_gate, ref lk);
                 _files = new List<string>();
                 foreach (var f in files)
                     if (!string.IsNullOrEmpty(f) && File.Exists(f)) _files.Add(f);
@@ -156,7 +152,6 @@ namespace Zenvetor
                 _feeder = new Thread(FeedLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
                 _feeder.Start(_wakeup); // the feeder waits on its own session's event
             }
-            finally { if (lk) Monitor.Exit(_gate); }
         }
 
         /// <summary>Sets the volume (0-100) at once; the level follows it smoothly.</summary>
@@ -165,16 +160,13 @@ namespace Zenvetor
         /// <summary>Stops playback. With fadeMs > 0 the device closes after a linear fade.</summary>
         public void Stop(int fadeMs)
         {
-            bool lk = false;
-            try
+            lock (_gate)
             {
-                Monitor.Enter(_gate, ref lk);
                 if (_dev == IntPtr.Zero) return;
                 if (fadeMs <= 0) { Close(); return; }
                 _stopFadeTotal = (long)(fadeMs) * SampleRate / 1000;
                 _stopFadeLeft = _stopFadeTotal;
             }
-            finally { if (lk) Monitor.Exit(_gate); }
         }
 
         private static double VolToAmp(double v)
@@ -189,10 +181,8 @@ namespace Zenvetor
             while (!_closing)
             {
                 try { ((AutoResetEvent)wakeup).WaitOne(200); } catch (ObjectDisposedException) { break; } // closed by Close
-                bool lk = false;
-                try
+                lock (_gate)
                 {
-                    Monitor.Enter(_gate, ref lk);
                     if (_closing || _dev == IntPtr.Zero || wakeup != _wakeup) break; // a newer session has its own feeder
                     if (_stopFadeLeft == 0)
                     {
@@ -216,7 +206,6 @@ namespace Zenvetor
                         }
                     }
                 }
-                finally { if (lk) Monitor.Exit(_gate); }
             }
         }
 
