@@ -338,7 +338,7 @@ namespace Zenvetor
                 // NOSIZE and NOMOVE keep the geometry, and NOACTIVATE keeps focus where it is;
                 // only the z-order changes.
                 Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0,
-                    Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE | 0x0200 /* SWP_NOOWNERZORDER */);
+                    Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
             }
             catch (Exception) { }
         }

@@ -1171,7 +1171,7 @@ namespace Zenvetor
             HwndSource src = HwndSource.FromHwnd(h.Handle);
             if (src == null) return;
             src.AddHook(WndProc);
-            Native.RegisterHotKey(h.Handle, 1, 3u, 0x4F); // MOD_ALT | MOD_CONTROL, VK_O
+            Native.RegisterHotKey(h.Handle, 1, Native.MOD_ALT | Native.MOD_CONTROL, 0x4F); // VK_O
         }
 
         // A small hand-drawn tray icon: dark square with a light "S"

@@ -100,8 +100,8 @@ namespace Zenvetor
             SourceInitialized += delegate
             {
                 IntPtr h = new WindowInteropHelper(this).Handle;
-                int dark = 1;
-                Native.DwmSetWindowAttribute(h, 33, ref dark, sizeof(int));
+                int cornerPreference = Native.DWMWCP_DONOTROUND;
+                Native.DwmSetWindowAttribute(h, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref cornerPreference, sizeof(int));
             };
 
             Loaded += OnLoaded;
@@ -198,7 +198,7 @@ namespace Zenvetor
                     // (DragMove does this internally) -- otherwise the child
                     // WebView2 windows keep receiving WM_MOUSEMOVE.
                     Native.ReleaseCapture();
-                    Native.SendMessage(h, 0x00A1 /*WM_NCLBUTTONDOWN*/, new IntPtr(2) /*HTCAPTION*/, IntPtr.Zero);
+                    Native.SendMessage(h, Native.WM_NCLBUTTONDOWN, new IntPtr(Native.HTCAPTION), IntPtr.Zero);
                     break;
                 case "sanctuary":
                     Program.OpenSanctuary();

@@ -78,7 +78,7 @@ namespace Zenvetor
         {
             _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             var ex = Native.GetWindowLongPtr(_hwnd, Native.GWL_EXSTYLE).ToInt64();
-            ex |= 0x08000000L | 0x00080000L | 0x00000020L | 0x00000080L; // no-activate, layered, transparent, toolwindow
+            ex |= Native.WS_EX_NOACTIVATE | Native.WS_EX_LAYERED | Native.WS_EX_TRANSPARENT | Native.WS_EX_TOOLWINDOW;
             Native.SetWindowLongPtr(_hwnd, Native.GWL_EXSTYLE, new IntPtr(ex));
             EnsureTopmost();
         }
@@ -89,7 +89,7 @@ namespace Zenvetor
             {
                 if (_hwnd == IntPtr.Zero) _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 if (_hwnd == IntPtr.Zero) return;
-                Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | 0x0200u); // 0x0200: no owner z-order
+                Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
             }
             catch (Exception) { }
         }
