@@ -634,23 +634,23 @@ namespace Zenvetor
             // An unknown clip length counts as five seconds.
             double dur = _video.NaturalDuration.HasTimeSpan ? _video.NaturalDuration.TimeSpan.TotalSeconds : 5;
             // Content longer than five seconds fades at five; shorter content ends when it's over.
-            double b = Math.Max(0.5, Math.Min(5, dur));
-            double p = Math.Max(0, Math.Min(1, _cfg.photoOpacity / 100.0)); // a cue at 0% shows nothing
-            if (p <= 0) { StopVideo(); HideNow(); ScheduleNext(0); return; }
+            double clipSec = Math.Max(0.5, Math.Min(5, dur));
+            double opacity = Math.Max(0, Math.Min(1, _cfg.photoOpacity / 100.0)); // a cue at 0% shows nothing
+            if (opacity <= 0) { StopVideo(); HideNow(); ScheduleNext(0); return; }
 
             // The clip opened before its turn.
             if (Now() < _nextAt)
             {
                 // Opened before its turn: hold the first frame and let the frame clock start it.
                 try { _video.Pause(); } catch (Exception) { }
-                _videoB = p; _videoDur = b;
+                _videoB = opacity; _videoDur = clipSec;
                 _videoDue = true;
                 HookFrames();
                 return;
             }
 
             // Already due or late: the reveal starts now.
-            StartVideo(p, b);
+            StartVideo(opacity, clipSec);
         }
 
         private void StartVideo(double b, double dur)
@@ -852,14 +852,14 @@ namespace Zenvetor
 
                 // Muted when the settings or the clip say so, when a volume is zero, or when
                 // another overlay plays the clip sound.
-                int vClip = _cfg.videoVolume.HasValue ? _cfg.videoVolume.Value : 100;
-                int cClip;
-                if (_cfg.videoClipVolume == null || !_cfg.videoClipVolume.TryGetValue(vpath, out cClip))
-                    cClip = 100;  // default
-                bool ncClip = _cfg.videoClipMuted != null && _cfg.videoClipMuted.Contains(vpath);
-                _video.IsMuted = _cfg.videoMuted || ncClip || (!PlaysSound) || vClip <= 0 || cClip <= 0;
+                int videoVol = _cfg.videoVolume.HasValue ? _cfg.videoVolume.Value : 100;
+                int clipVol;
+                if (_cfg.videoClipVolume == null || !_cfg.videoClipVolume.TryGetValue(vpath, out clipVol))
+                    clipVol = 100;  // default
+                bool clipMuted = _cfg.videoClipMuted != null && _cfg.videoClipMuted.Contains(vpath);
+                _video.IsMuted = _cfg.videoMuted || clipMuted || (!PlaysSound) || videoVol <= 0 || clipVol <= 0;
                 // The two percentages multiply, so 80 and 50 give 0.4, clamped to 0..1.
-                _video.Volume = Math.Max(0, Math.Min(1, (vClip / 100.0) * (cClip / 100.0)));
+                _video.Volume = Math.Max(0, Math.Min(1, (videoVol / 100.0) * (clipVol / 100.0)));
 
                 _video.Visibility = Visibility.Visible;
                 _video.Source = new Uri(vpath);
@@ -1048,12 +1048,12 @@ namespace Zenvetor
         /// <summary>The legibility backing: none, card, soft or shadow.</summary>
         private string Backing()
         {
-            string onTheKeyword = _cfg.backing == null ? "none" : _cfg.backing;
+            string backing = _cfg.backing == null ? "none" : _cfg.backing;
             // "plate" is accepted as the card.
-            if (onTheKeyword == "plate") onTheKeyword = "card"; // older name for the card
+            if (backing == "plate") backing = "card"; // older name for the card
             // Unknown or empty values mean none.
-            return (onTheKeyword == "card" || onTheKeyword == "soft" || onTheKeyword == "shadow")
-                ? onTheKeyword : "none";
+            return (backing == "card" || backing == "soft" || backing == "shadow")
+                ? backing : "none";
         }
 
         private double BackingStrength()
@@ -1201,11 +1201,11 @@ namespace Zenvetor
             a.Duration = new Duration(TimeSpan.FromSeconds(durSec));
             a.FillBehavior = FillBehavior.HoldEnd;
             // The same curve as Ease, so frame-drawn pulses and storyboards ease alike.
-            KeySpline eio = new KeySpline(0.25, 0.1, 0.25, 1);
+            KeySpline ease = new KeySpline(0.25, 0.1, 0.25, 1);
             for (int i = 0; i + 1 < fracValuePairs.Length; i += 2)
             {
                 KeyTime kt = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(durSec * fracValuePairs[i]));
-                a.KeyFrames.Add(new SplineDoubleKeyFrame(fracValuePairs[i + 1], kt, eio));
+                a.KeyFrames.Add(new SplineDoubleKeyFrame(fracValuePairs[i + 1], kt, ease));
             }
             return a;
         }
