@@ -93,8 +93,8 @@ namespace Zenvetor
             Left = boundsDip.X; Top = boundsDip.Y;
             Width = boundsDip.Width; Height = boundsDip.Height;
 
-            Color sageMist = Color.FromRgb(138, 133, 124);
-            Color mistCool = light
+            Color markInk = Color.FromRgb(138, 133, 124);
+            Color hintInk = light
                 ? Color.FromRgb(0xA9, 0xA3, 0x98)
                 : Color.FromRgb(99, 94, 86);
 
@@ -107,7 +107,7 @@ namespace Zenvetor
             {
                 Text = "S O M O T E",
                 FontFamily = bodoni, FontSize = 30,
-                Foreground = new SolidColorBrush(sageMist),
+                Foreground = new SolidColorBrush(markInk),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 40, 0, 0),
@@ -119,7 +119,7 @@ namespace Zenvetor
             {
                 Text = Lang.T("Click anywhere, or press Esc, to leave"),
                 FontFamily = cormorant, FontStyle = FontStyles.Italic, FontSize = 16,
-                Foreground = new SolidColorBrush(mistCool),
+                Foreground = new SolidColorBrush(hintInk),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 0, 44), Opacity = 0
@@ -190,7 +190,7 @@ namespace Zenvetor
                 core.WebMessageReceived += OnKalMessage;
                 // Each sanctNo flag is inverted into a show flag; for example, sanctNoPhotos set
                 // to true gives photos=0.
-                string indexQ =
+                string showQ =
                     "&phrases=" + (cfg.sanctNoPhrases ? "0" : "1") +
                     "&photos=" + (cfg.sanctNoPhotos ? "0" : "1") +
                     "&videos=" + (cfg.sanctNoVideos ? "0" : "1");
@@ -217,7 +217,7 @@ namespace Zenvetor
                     "&timer=" + (cfg.kalTimer ? "1" : "0") +
                     "&minutes=" + cfg.kalMinutes +
                     "&during=" + (cfg.kalPlaylistDuring ? "1" : "0") +
-                    indexQ +
+                    showQ +
                     "&rot=" + rotKinds + ratioQ +
                     "&ns=" + (cfg.notifySound == "bell" ? "bell" : "bowl") +
                     AudioQuery(cfg) + stageMode);

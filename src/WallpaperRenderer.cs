@@ -32,14 +32,14 @@ public static class WallpaperRenderer {
         int w = Native.GetSystemMetrics(0), h = Native.GetSystemMetrics(1);
         if (w <= 0 || h <= 0) { w = 1920; h = 1080; }
 
-        bool darkBg = cfg.wallStyle != "dark";
+        bool lightBg = cfg.wallStyle != "dark";
         List<string> lines = cfg.ActivePhrases;
         if (lines.Count == 0) lines = new List<string> { "Write your first phrase" };
         // "single" shows one line; otherwise up to three.
         int shown = cfg.wallLayout == "single" ? 1 : Math.Min(3, lines.Count);
 
         // Near-black ink on the light field, ivory ink on the dark one.
-        Color ink = darkBg ? Color.FromRgb(0x14, 0x14, 0x14) : Color.FromRgb(0xf4, 0xf1, 0xea);
+        Color ink = lightBg ? Color.FromRgb(0x14, 0x14, 0x14) : Color.FromRgb(0xf4, 0xf1, 0xea);
 
         Typeface face = new Typeface(FontResolver.Resolve(fontDir, "Bodoni Moda"), FontStyles.Normal,
             FontWeights.Normal, FontStretches.Normal);
@@ -50,7 +50,7 @@ public static class WallpaperRenderer {
 
         DrawingVisual v = new DrawingVisual();
         using (DrawingContext dc = v.RenderOpen()) {
-            if (darkBg) {
+            if (lightBg) {
                 LinearGradientBrush bg = new LinearGradientBrush(
                     Color.FromRgb(0xf0, 0xee, 0xe9), Color.FromRgb(0xdc, 0xd8, 0xd0),
                     new System.Windows.Point(0.329, 0.03), new System.Windows.Point(0.671, 0.97));
