@@ -143,10 +143,10 @@ namespace Zenvetor
             // Only letters, digits, hyphen and underscore survive, and char.IsLetterOrDigit also
             // accepts non-Latin letters; "calm pack!" becomes "calmpack".
             foreach (char c in id) if (char.IsLetterOrDigit(c) || c == '-' || c == '_') sb.Append(c);
-            string out_ = sb.ToString();
+            string result = sb.ToString();
             // The result is cut at 64 characters, so two ids that share their first 64 kept
             // characters map to the same file.
-            return out_.Length > 64 ? out_.Substring(0, 64) : out_;
+            return result.Length > 64 ? result.Substring(0, 64) : result;
         }
 
         public static void Load()

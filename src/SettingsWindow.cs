@@ -41,8 +41,8 @@ namespace Zenvetor
         public bool AllowClose;
 
         // ---------------- events raised on the UI thread ----------------
-        public event Action<string, bool> StateReceived;          // settings JSON, settingsChanged
-        public event Action WallpaperRequested;                   // open the wallpaper catalog popup
+        public event Action<string, bool> StateReceived;          // settings JSON, restart
+        public event Action WallpaperRequested;                   // paint the phrases onto the wallpaper
         public event Action<string> WallpaperPhotoRequested;     // desktop photo path
         public event Action WallpaperRemoveRequested;             // clear the wallpaper
         public event Action<string> PhotosRequested;              // target; host opens the photo picker
@@ -187,9 +187,9 @@ namespace Zenvetor
                 case "state":
                     if (StateReceived != null)
                     {
-                        string sj = Convert.ToString(msg["settings"]);
-                        bool changed = msg.ContainsKey("restart") ? Convert.ToBoolean(msg["restart"]) : false;
-                        StateReceived(sj, changed);
+                        string settingsJson = Convert.ToString(msg["settings"]);
+                        bool restart = msg.ContainsKey("restart") ? Convert.ToBoolean(msg["restart"]) : false;
+                        StateReceived(settingsJson, restart);
                     }
                     break;
                 case "drag":
